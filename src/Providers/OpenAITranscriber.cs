@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Transcriber.Common;
 
 #endregion
 
@@ -166,7 +167,7 @@ public class OpenAITranscriber : ITranscriber
 
 			yield return new TranscriptChunk
 			{
-				Code = TranscriptChunk.Codes.Good,
+				Code = TranscriptChunk.Codes.Segment,
 				Segment = new TranscriptSegment
 				{
 					Text = seg.text?.Trim(),
