@@ -260,9 +260,10 @@ public class WorkDispatcher
         }
         finally
         {
-            // Release comes before the requeue, so the same path can be claimed again when the
-            // request returns to the queue.
-            Release(requestPath);
+            // The claim is kept while the request is queued again, so a scan can't enqueue a second
+            // copy; it is released once the request is finished or quarantined.
+            if (!requeue)
+                Release(requestPath);
             if (requeue)
             {
                 Trace.WriteLine($"provider {provider} returns to queue transcript {transcript}");
@@ -322,8 +323,9 @@ public class WorkDispatcher
             }
 
             // Take the provider off the idle list, or it would stay at the head and block dispatch
-            // to the others.
+            // to the others, and wake them, since one may have gone back to waiting behind it.
             _Idle.Remove(provider);
+            Monitor.PulseAll(_Lock);
 
             return null;
         }

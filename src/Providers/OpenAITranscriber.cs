@@ -161,8 +161,9 @@ public class OpenAITranscriber : ITranscriber
 			}
 			else
 			{
-				// Used when the timestamper is unconfigured, failed or returned no words.
-				segWords = seg.Words.Select(ToTranscriptWord).ToArray();
+				// Used when the timestamper is unconfigured, failed or returned no words; a segment
+				// without words of its own is saved without words.
+				segWords = seg.Words?.Select(ToTranscriptWord).ToArray();
 			}
 
 			yield return new TranscriptChunk
