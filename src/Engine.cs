@@ -262,8 +262,6 @@ public class WorkDispatcher
         {
             // The claim is kept while the request is queued again, so a scan can't enqueue a second
             // copy; it is released once the request is finished or quarantined.
-            if (!requeue)
-                Release(requestPath);
             if (requeue)
             {
                 Trace.WriteLine($"provider {provider} returns to queue transcript {transcript}");
@@ -273,6 +271,8 @@ public class WorkDispatcher
                 // cooldown: prevents being dispatched again right away (will idle instead)
                 Thread.Sleep(3000);
             }
+            else
+                Release(requestPath);
         }
     }
 
