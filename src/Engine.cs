@@ -311,10 +311,12 @@ public class WorkDispatcher
             while (isAlive())
             {
                 // Only the fastest idle provider may take work, so slower ones keep waiting while
-                // it is free. When the queue is empty, every provider blocks here.
+                // it is free. When the queue is empty, every provider blocks here. Taking work wakes
+                // the others, since the new head may have looked already and gone back to waiting.
                 if (_Pending.Count > 0 && _Idle.Count > 0 && ReferenceEquals(_Idle[0], provider))
                 {
                     _Idle.RemoveAt(0);
+                    Monitor.PulseAll(_Lock);
                     return _Pending.Dequeue();
                 }
                 // Wait releases the lock until a pulse. isAlive is checked again only after

@@ -128,7 +128,7 @@ public class OpenAITranscriber : ITranscriber
 			// Malformed JSON will not change on resend, so no retry.
 			error = $"{url} invalid API response: {e.Message}";
 		}
-		catch (Exception e)
+		catch (Exception e) when (e is not OperationCanceledException)
 		{
 			error = $"{url} request failed: {e.Message}";
 		}

@@ -41,6 +41,17 @@ public class DispatcherTests
         service.Scan();
         Assert.True(Harness.Until(() => File.Exists(service.Transcript("fastest"))));
         Assert.True(Harness.Traced("provider openai-speed-fast start transcript fastest.json"));
+
+        // two requests at once: the next idle provider takes the second while the fastest runs the
+        // first, though it may have looked before the fastest took its own
+        for (int round = 0; round < 3; round++)
+        {
+            service.Drop($"first{round}");
+            service.Drop($"second{round}");
+            service.Scan();
+            Assert.True(Harness.Until(() => File.Exists(service.Transcript($"first{round}")) && File.Exists(service.Transcript($"second{round}"))));
+            Assert.True(Harness.Traced($"provider openai-speed-slow start transcript first{round}.json") || Harness.Traced($"provider openai-speed-slow start transcript second{round}.json"));
+        }
     }
 
     [Fact]
