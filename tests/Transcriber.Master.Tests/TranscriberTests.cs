@@ -8,9 +8,10 @@ public class TranscriberTests
     public void WordsComeFromTheTimestamperElseFromTheApi()
     {
         Service service = new(Harness.Provider("words", timestamper: true));
-        foreach (string name in new[] { "aligned", "ts500", "nowords" })
+        string[] names = ["aligned", "ts500", "nowords"];
+        foreach (string name in names)
             service.Drop(name);
-        Assert.True(Harness.Until(() => new[] { "aligned", "ts500", "nowords" }.All(n => File.Exists(service.Transcript(n))), service.Scan));
+        Assert.True(Harness.Until(() => names.All(n => File.Exists(service.Transcript(n))), service.Scan));
 
         // "there" spans the boundary of the two segments, so it lands in both
         var aligned = service.Read("aligned").Segments;
